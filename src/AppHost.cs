@@ -76,7 +76,8 @@ public sealed class AppHost : IDisposable
             _viewModel.PinRequested += pinned => _tray?.SetPinned(pinned);
             _window = new MainWindow(
                 _viewModel,
-                visible: !Environment.GetCommandLineArgs().Contains("--background"));
+                playStartup: !Environment.GetCommandLineArgs().Contains("--background"),
+                manageDesktopSpace: true);
             _window.ScreenSpaceWarning += message =>
                 _tray?.ShowNotification("Posisi NILO", message);
             // A user closing the main window ends the application.

@@ -211,6 +211,8 @@ public sealed class UpdateService : IDisposable
             throw new InvalidDataException("Identitas atau versi installer tidak cocok.");
     }
 
+    public Task DownloadAsync(CancellationToken cancellation = default) => throw new NotImplementedException(); // SKELETON
+
     public async Task<ProcessStartInfo> PrepareInstallAsync(CancellationToken token = default)
     {
         var path = VerifiedInstaller ?? throw new InvalidOperationException("Unduh installer terlebih dahulu.");
