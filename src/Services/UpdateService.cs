@@ -211,7 +211,87 @@ public sealed class UpdateService : IDisposable
             throw new InvalidDataException("Identitas atau versi installer tidak cocok.");
     }
 
-    public Task DownloadAsync(CancellationToken cancellation = default) => throw new NotImplementedException(); // SKELETON
+    /// <summary>
+    /// Downloads the checked release's installer into the cache folder under a temporary name and
+    /// gives it its final name only after VerifyFileAsync accepts it, so VerifiedInstaller never
+    /// points at an unchecked file and a failed or cancelled download leaves nothing behind. Only a
+    /// release newer than the installed version is downloaded, which is also when UpdateWindow
+    /// enables its button; any other call returns without changing state.
+    /// </summary>
+    public async Task DownloadAsync(CancellationToken cancellation = default)
+    {
+        // Shares the zero-wait gate with CheckAsync, so a download never overlaps a check or
+        // another download.
+        if (!await _gate.WaitAsync(0, cancellation)) return;
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation, _lifetime.Token);
+        string? partial = null;
+        try
+        {
+            var release = Release;
+            if (release is null || ParseReleaseVersion(release.Version) <= new Version(_installed.Major, _installed.Minor, Math.Max(0, _installed.Build)))
+                return;
+            // An installer is far larger than the release JSON, so the whole download, body
+            // included, gets ten minutes instead of the check's 20 seconds.
+            linked.CancelAfter(TimeSpan.FromMinutes(10));
+            VerifiedInstaller = null; ProgressPercent = 0;
+            Set(UpdateStatus.Downloading, $"Mengunduh NILO {release.Version}...");
+            Directory.CreateDirectory(_cache);
+            // ValidateRelease has pinned the file name to NILO-Setup-<version>-win-x64.exe, so it
+            // is safe both in the URI and as a file name.
+            var target = Path.Combine(_cache, release.Filename!);
+            partial = target + ".part";
+            using (var response = await RequestAsync(new Uri(_source, "aplikasi/" + release.Filename), linked.Token))
+            {
+                // As in CheckAsync, the declared length is checked first and the bytes are counted
+                // as well, because the header can be absent or wrong.
+                if (response.Content.Headers.ContentLength > release.Bytes)
+                    throw new InvalidDataException("Ukuran installer melebihi informasi rilis.");
+                await using var input = await response.Content.ReadAsStreamAsync(linked.Token);
+                await using var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None);
+                var buffer = new byte[81920]; int n; long received = 0;
+                while ((n = await input.ReadAsync(buffer, linked.Token)) > 0)
+                {
+                    received += n;
+                    if (received > release.Bytes) throw new InvalidDataException("Ukuran installer melebihi informasi rilis.");
+                    await output.WriteAsync(buffer.AsMemory(0, n), linked.Token);
+                    // Changed is raised only when the whole percent moves, not for every buffer.
+                    var percent = (int)(received * 100 / release.Bytes);
+                    if (percent != ProgressPercent)
+                    {
+                        ProgressPercent = percent;
+                        Set(UpdateStatus.Downloading, $"Mengunduh NILO {release.Version}... {percent}%");
+                    }
+                }
+            }
+            Set(UpdateStatus.Verifying, "Memeriksa ukuran, SHA-256 dan identitas installer...");
+            await VerifyFileAsync(partial, release, linked.Token);
+            File.Move(partial, target, overwrite: true);
+            VerifiedInstaller = target;
+            Set(UpdateStatus.Ready, $"NILO {release.Version} siap dipasang.");
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidDataException or UnauthorizedAccessException or OperationCanceledException or ObjectDisposedException)
+        {
+            ProgressPercent = 0;
+            // The verification messages are the service's own, so they are shown as they are.
+            Set(UpdateStatus.Error, exception switch
+            {
+                OperationCanceledException => "Unduhan dibatalkan atau melewati batas waktu.",
+                InvalidDataException => "Installer ditolak: " + exception.Message,
+                _ => "Installer belum dapat diunduh. Periksa koneksi dan ruang disk, lalu coba lagi.",
+            });
+        }
+        finally
+        {
+            // After a successful move the temporary name no longer exists and this does nothing;
+            // otherwise it removes the partial or unverified file.
+            if (partial is not null)
+            {
+                try { File.Delete(partial); }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { Log.Write("Could not remove a partial installer.", exception); }
+            }
+            _gate.Release();
+        }
+    }
 
     public async Task<ProcessStartInfo> PrepareInstallAsync(CancellationToken token = default)
     {
