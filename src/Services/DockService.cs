@@ -130,8 +130,8 @@ public sealed class DockService : IDisposable
         bar.SourceInitialized += (_, _) => WindowStyler.MakeOverlay(new WindowInteropHelper(bar).Handle);
         // New content or a new DPI resizes the bar; it is centred again once layout has settled.
         bar.SizeChanged += (_, _) => bar.Dispatcher.BeginInvoke(Place);
-        // With a handle before the first Show, a bar that starts hidden is still measured and
-        // placed, which gives auto-hide its span.
+        // With a handle before the first Show, a bar that starts hidden is still placed, which
+        // gives auto-hide its span.
         new WindowInteropHelper(bar).EnsureHandle();
         return bar;
     }
@@ -279,8 +279,12 @@ public sealed class DockService : IDisposable
         if (hwnd == IntPtr.Zero) return;
         var screen = WindowStyler.ResolveScreen(_settings.Current.MonitorDeviceName);
         var work = screen.WorkingArea; double scale = Math.Max(96, NativeMethods.GetDpiForWindow(hwnd)) / 96.0;
-        _bar.MaxWidth = Math.Max(0, work.Width / scale - 24); _bar.UpdateLayout();
-        int width = (int)Math.Ceiling(_bar.ActualWidth * scale), height = (int)Math.Ceiling(_bar.ActualHeight * scale);
+        _bar.MaxWidth = Math.Max(0, work.Width / scale - 24);
+        // The content is measured rather than the window, because a bar that auto-hide has not
+        // shown yet has no layout; its size is still what the edge strip needs.
+        if (_bar.Content is not FrameworkElement content) return;
+        content.Measure(new Size(_bar.MaxWidth, double.PositiveInfinity));
+        int width = (int)Math.Ceiling(content.DesiredSize.Width * scale), height = (int)Math.Ceiling(content.DesiredSize.Height * scale);
         if (width == 0) return;
         int left = work.Left + (work.Width - width) / 2;
         int top = _settings.Current.DockPosition == "Top"
