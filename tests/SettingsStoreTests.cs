@@ -1,4 +1,5 @@
 using System.IO;
+using Meldevio.Models;
 using Meldevio.Services;
 using Xunit;
 
@@ -22,6 +23,7 @@ public sealed class SettingsStoreTests : IDisposable
         store.Current.FocusMinutes = 40;
         store.Current.DockPosition = "Top";
         store.Current.WaterHistory["2026-12-01"] = 750;
+        store.Current.DockPinnedApps.Add(new LauncherEntry("Kalkulator", @"shell:AppsFolder\Calc!App"));
         store.Save();
 
         var reloaded = new SettingsStore().Current;
@@ -30,6 +32,7 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal(40, reloaded.FocusMinutes);
         Assert.Equal("Top", reloaded.DockPosition);
         Assert.Equal(750, reloaded.WaterHistory["2026-12-01"]);
+        Assert.Equal(new LauncherEntry("Kalkulator", @"shell:AppsFolder\Calc!App"), Assert.Single(reloaded.DockPinnedApps));
     }
 
     [Fact]
