@@ -327,6 +327,10 @@ public sealed class DockService : IDisposable
     /// </summary>
     private void ShowRunning(IReadOnlyList<RunningAppWindow> windows)
     {
+        // Windows already shown keep their place and new ones join at the end, so activating one
+        // (which moves it to the top of the Z-order) does not move its button.
+        var shown = _running.Select(w => w.Handle).ToList();
+        windows = windows.OrderBy(w => shown.IndexOf(w.Handle) is var at && at >= 0 ? at : int.MaxValue).ToList();
         if (_runningRow is null || windows.SequenceEqual(_running)) return;
         _running = windows;
         _runningRow.Children.Clear();

@@ -952,6 +952,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         // Computed from _peekArtwork, so it needs an explicit notification.
         OnPropertyChanged(nameof(PeekHasArtwork));
+        OnPropertyChanged(nameof(PeekVolumeGlyph));
+        OnPropertyChanged(nameof(PeekPowerGlyph));
     }
 
     public string PeekVolumeGlyph => IsMuted ? "mute" : "volume";

@@ -128,7 +128,7 @@ public partial class ShelfView : UserControl
     {
         // The handlers below capture Vm and item when the menu is built. A later DataContext
         // change does not retarget an open menu.
-        if (sender is not FrameworkElement { DataContext: ShelfItem item } element || Vm is null) return;
+        if (sender is not FrameworkElement { DataContext: ShelfItem item } element || Vm is not { } vm) return;
 
         var menu = new ContextMenu
         {
@@ -138,13 +138,13 @@ public partial class ShelfView : UserControl
         };
 
         var open = new MenuItem { Header = "Buka" };
-        open.Click += (_, _) => Vm.OpenShelfItem(item);
+        open.Click += (_, _) => vm.OpenShelfItem(item);
 
         var reveal = new MenuItem { Header = "Tampilkan di Explorer" };
-        reveal.Click += (_, _) => Vm.RevealShelfItem(item);
+        reveal.Click += (_, _) => vm.RevealShelfItem(item);
 
         var remove = new MenuItem { Header = "Hapus dari shelf" };
-        remove.Click += (_, _) => Vm.RemoveShelfItem(item);
+        remove.Click += (_, _) => vm.RemoveShelfItem(item);
 
         menu.Items.Add(open);
         menu.Items.Add(reveal);
@@ -167,6 +167,8 @@ public partial class ShelfView : UserControl
 
     private void Empty_Click(object sender, MouseButtonEventArgs e)
     {
+        // Taken before the dialog opens: the island may collapse meanwhile and unload this view.
+        var vm = Vm;
         var dialog = new OpenFileDialog
         {
             Title = "Tambahkan ke shelf",
@@ -177,6 +179,6 @@ public partial class ShelfView : UserControl
         // ShowDialog returns a nullable bool, so only an explicit true passes the selected files
         // on. Cancelling adds nothing.
         if (dialog.ShowDialog() == true)
-            Vm?.AddShelfFiles(dialog.FileNames);
+            vm?.AddShelfFiles(dialog.FileNames);
     }
 }
