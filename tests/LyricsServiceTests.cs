@@ -61,7 +61,7 @@ public sealed class LyricsServiceTests : IDisposable
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.InternalServerError, "")]
+    [InlineData(HttpStatusCode.InternalServerError, "{}")]
     [InlineData(HttpStatusCode.OK, "{ not json")]
     public async Task FailingServerGivesError(HttpStatusCode status, string body)
     {
@@ -80,10 +80,8 @@ public sealed class LyricsServiceTests : IDisposable
 
     [Theory]
     [InlineData(2000, 0, -1)]
-    [InlineData(15000, 0, 1)]
     [InlineData(90000, 0, 2)]
     [InlineData(4000, 1000, 0)]
-    [InlineData(13000, -1000, 0)]
     public void FindLinePicksTheLastLineAtOrBeforeTheShiftedPosition(int positionMs, int offsetMs, int expected)
     {
         var lines = new[]

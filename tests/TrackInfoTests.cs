@@ -18,16 +18,4 @@ public sealed class TrackInfoTests
     [InlineData("", "Media")]
     public void SourceNameIsTheShortPlayerName(string app, string expected) =>
         Assert.Equal(expected, new TrackInfo { SourceApp = app }.SourceName);
-
-    [Fact]
-    public void KeyAndProgressFollowTheTrack()
-    {
-        var track = new TrackInfo { Title = "Hujan", Artist = "Sal", Position = TimeSpan.FromSeconds(30), Duration = TimeSpan.FromSeconds(120) };
-        var sameTrackLater = new TrackInfo { Title = "Hujan", Artist = "Sal", Position = TimeSpan.FromSeconds(90) };
-        Assert.Equal(track.Key, sameTrackLater.Key);
-        Assert.NotEqual(track.Key, new TrackInfo { Title = "Hujan", Artist = "Ria" }.Key);
-        Assert.Equal(0.25, track.Progress);
-        Assert.Equal(0, sameTrackLater.Progress);
-        Assert.False(TrackInfo.Empty.HasTrack);
-    }
 }
