@@ -10,14 +10,20 @@ public static class Log
 {
     private static readonly object Sync = new();
 
+    /// <summary>
+    /// The folder that --data-directory chose, else LocalApplicationData\NILO; the settings live
+    /// there too.
+    /// </summary>
+    public static string DataFolder => AppContext.GetData("NILO.DataFolder") as string
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NILO");
+
     public static void Write(string message, Exception? error = null)
     {
         try
         {
             // The folder is read on every call, so a --data-directory set after start-up is
             // still honoured.
-            var folder = AppContext.GetData("NILO.DataFolder") as string
-                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NILO");
+            var folder = DataFolder;
             Directory.CreateDirectory(folder);
             var line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} {message}{(error is null ? "" : " " + error)}{Environment.NewLine}";
             lock (Sync) File.AppendAllText(Path.Combine(folder, "nilo.log"), line);

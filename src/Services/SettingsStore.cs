@@ -17,9 +17,7 @@ public sealed class SettingsStore
 
     public SettingsStore()
     {
-        var folder = AppContext.GetData("NILO.DataFolder") as string
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NILO");
-        FilePath = Path.Combine(folder, "settings.json");
+        FilePath = Path.Combine(Log.DataFolder, "settings.json");
         try
         {
             if (File.Exists(FilePath))
