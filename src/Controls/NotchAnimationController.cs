@@ -434,7 +434,11 @@ public sealed class NotchAnimationController : IDisposable
 
     public void TransitionEdge(bool hidden, Models.NotchTransition transition, bool indicator, Action<int> complete)
     {
+        // A content transition still running is settled at its target instead of being frozen
+        // mid-state by Cancel.
+        var running = _storyboard is not null ? _target : null;
         Cancel();
+        if (running is not null) SetFinal(running.Value);
         if (_edgeElement is null)
         {
             complete(transition.Version);

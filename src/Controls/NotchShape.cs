@@ -66,9 +66,9 @@ public sealed class NotchShape : FrameworkElement
             ctx.ArcTo(new Point(xr - r, height), new Size(r, r), 0, false, SweepDirection.Clockwise, true, false);
             ctx.LineTo(new Point(xl + r, height), isStroked: true, isSmoothJoin: false);
             ctx.ArcTo(new Point(xl, height - r), new Size(r, r), 0, false, SweepDirection.Clockwise, true, false);
-            // The left side rises to whichever of earR or topR reaches lower, mirroring where the
+            // The left side rises to topR with a top corner, else to earR, mirroring where the
             // right-hand top arc ended.
-            ctx.LineTo(new Point(xl, System.Math.Max(earR, topR)), isStroked: true, isSmoothJoin: false);
+            ctx.LineTo(new Point(xl, topR > 0 ? topR : earR), isStroked: true, isSmoothJoin: false);
             if (topR > 0)
                 ctx.ArcTo(new Point(topR, 0), new Size(topR, topR), 0, false, SweepDirection.Clockwise, true, false);
             else

@@ -35,8 +35,9 @@ public sealed class SmoothProgressBar : ProgressBar
         Unloaded += (_, _) =>
         {
             BeginAnimation(ValueProperty, null);
-            // After the animation is cleared, the clamped Progress becomes the displayed value.
-            Value = Math.Clamp(Progress, Minimum, Maximum);
+            // After the animation is cleared, the clamped Progress becomes the displayed value;
+            // NaN or infinite Progress gives Minimum, as in Changed.
+            Value = double.IsFinite(Progress) ? Math.Clamp(Progress, Minimum, Maximum) : Minimum;
         };
     }
 

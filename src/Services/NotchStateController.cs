@@ -44,9 +44,9 @@ public IslandView View{get;private set;}=IslandView.Idle;public bool Hovered{get
 public void Start()=>Navigate(_settings.DefaultPage==IslandView.Idle&&Pinned?IslandView.Hub:_settings.DefaultPage);
 /// <summary>
 /// While hidden, entering starts a reveal that lands on Hub; while a reveal is already running,
-/// only its destination changes.
+/// only its destination changes, unless a drag is taking it to the Shelf.
 /// </summary>
-public void PointerEnter(){if(_disposed||FullscreenHidden||_dismissedUntilLeave)return;Hovered=true;CancelRetraction();if(IsRetracted){Reveal(IslandView.Hub);return;}if(IsRevealing){_revealDestination=IslandView.Hub;return;}
+public void PointerEnter(){if(_disposed||FullscreenHidden||_dismissedUntilLeave)return;Hovered=true;CancelRetraction();if(IsRetracted){Reveal(IslandView.Hub);return;}if(IsRevealing){if(!Dragging)_revealDestination=IslandView.Hub;return;}
 // Entering over a pop-up turns it into the Hub; over Idle, it waits for the 70 ms hover timer
 // before expanding.
 _collapseTimer.Stop();if(View==IslandView.Peek){_peekTimer.Stop();Navigate(IslandView.Hub);}if(View!=IslandView.Idle)return;State=NotchState.Hovered;_hoverTimer.Stop();_hoverTimer.Start();}

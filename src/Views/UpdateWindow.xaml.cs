@@ -105,6 +105,7 @@ public partial class UpdateWindow : Window
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException
             or InvalidOperationException or Win32Exception or OperationCanceledException)
         { if (!_closed) { _installing = false; ErrorText.Text = "Pemasangan belum dimulai: " + ex.Message; Render(); } }
+        finally { _ownsOperation = false; }
     }
 
     void History_Click(object sender, RoutedEventArgs e)
