@@ -27,7 +27,7 @@ public string DurationText=>$"{(int)Math.Round(_durationSeconds/60)} menit";
 /// full length.
 /// </summary>
 public void Toggle(){if(_running){Remaining=_endsAt-DateTimeOffset.Now;_running=false;}else{if(Remaining<=TimeSpan.Zero)ResetForPhase(Phase);_endsAt=DateTimeOffset.Now+Remaining;_running=true;}if(_running)_timer.Start();else _timer.Stop();Notify(true);}
-public void Reset(){_running=false;_timer.Stop();ResetForPhase(Phase);Notify(true);}public void Skip(){var completed=Phase;MoveToNextPhase(completed);if(_running)_endsAt=DateTimeOffset.Now+Remaining;Notify(true);}
+public void Reset(){_running=false;_timer.Stop();ResetForPhase(Phase);Notify(true);}public void Skip(){MoveToNextPhase(Phase);if(_running)_endsAt=DateTimeOffset.Now+Remaining;Notify(true);}
 /// <summary>
 /// When the countdown reaches zero, the next phase starts running at once. Updated fires only when
 /// the displayed whole second changes, not on every 250 ms tick.
