@@ -145,11 +145,11 @@ bool occupied=island.Contains(local);
 // The navigation bar counts only while it is visible, not faded out and hit-testable.
 if(!occupied&&DotsBar.Visibility==Visibility.Visible&&DotsBar.Opacity>.01&&DotsBar.IsHitTestVisible)
 {
-Rect control=DotsBar.TransformToAncestor(Root).TransformBounds(new Rect(DotsBar.RenderSize));
+Rect bar=DotsBar.TransformToAncestor(Root).TransformBounds(new Rect(DotsBar.RenderSize));
 // Stretches the bar's rectangle up to the island's bottom so the gap between them stays occupied.
 // Example: island bottom 242 and bar top 250 add an 8-unit strip.
-control.Union(new Rect(control.Left,island.Bottom,control.Width,Math.Max(0,control.Top-island.Bottom)));
-occupied=control.Contains(local);
+bar.Union(new Rect(bar.Left,island.Bottom,bar.Width,Math.Max(0,bar.Top-island.Bottom)));
+occupied=bar.Contains(local);
 }
 if(occupied&&!_state.Hovered)_state.PointerEnter();
 else if(!occupied&&(_state.Hovered||forceLeave))_state.PointerLeave();
@@ -292,11 +292,11 @@ if(_playStartup&&!_introAborted&&!_state.FullscreenHidden&&MotionPolicy.Enabled)
 var screen=WindowStyler.ResolveScreen(_viewModel.Settings.Current.MonitorDeviceName);
 // DPI is clamped to at least 96; for example, 144 DPI gives a scale of 1.5, used to convert device
 // pixels to DIPs.
-double dpi=Math.Max(96,NativeMethods.GetDpiForWindow(_hwnd))/96d;
+double deviceScale=Math.Max(96,NativeMethods.GetDpiForWindow(_hwnd))/96d;
 double dock=Top;
 // The starting point is the screen's vertical midpoint in DIPs raised by 119 scaled units; dock is
 // the normal docked Top.
-double center=((screen.Bounds.Top+screen.Bounds.Height/2d)/dpi)-119*NotchScale.ScaleY;
+double center=((screen.Bounds.Top+screen.Bounds.Height/2d)/deviceScale)-119*NotchScale.ScaleY;
 // Set before awaiting so RepositionWindow leaves the geometry to the animation.
 _introStarted=true;
 try
@@ -574,10 +574,10 @@ IntPtr topRegion=NativeMethods.CreateRoundRectRgn(left,top,right+1,top+radiusDev
 NativeMethods.CombineRgn(region,region,topRegion,RgnOr);NativeMethods.DeleteObject(topRegion);
 if(DotsBar.Visibility==Visibility.Visible&&DotsBar.ActualWidth>0)
 {
-var control=DotsBar.TransformToAncestor(Root).TransformBounds(new Rect(DotsBar.RenderSize));
+var bar=DotsBar.TransformToAncestor(Root).TransformBounds(new Rect(DotsBar.RenderSize));
 // Starts one pixel above the island's bottom so the bar's region overlaps it and no gap breaks hit
 // testing.
-IntPtr lower=NativeMethods.CreateRoundRectRgn((int)(control.Left*deviceScale),bottom-1,(int)Math.Ceiling(control.Right*deviceScale),(int)Math.Ceiling(control.Bottom*deviceScale)+1,10,10);
+IntPtr lower=NativeMethods.CreateRoundRectRgn((int)(bar.Left*deviceScale),bottom-1,(int)Math.Ceiling(bar.Right*deviceScale),(int)Math.Ceiling(bar.Bottom*deviceScale)+1,10,10);
 NativeMethods.CombineRgn(region,region,lower,RgnOr);NativeMethods.DeleteObject(lower);
 }
 // After a successful SetWindowRgn the system owns the region; it is deleted here only when the

@@ -80,7 +80,7 @@ public sealed class ArcRing : FrameworkElement
 
     private static void OnPercentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        var @ring = (ArcRing)d;
+        var ring = (ArcRing)d;
         double target = (double)e.NewValue;
         // Percent itself keeps the raw value; only the render target is cleaned, so Percent 1.4
         // stays 1.4 but draws as a full ring.
@@ -88,22 +88,22 @@ public sealed class ArcRing : FrameworkElement
         target = Math.Clamp(target, 0, 1);
         // The snap path also covers tiny changes: moving from 0.5000 to 0.5003 is under 0.0005 and
         // is set directly instead of starting a 240 ms animation.
-        if (!@ring.IsLoaded || !@ring.IsVisible || !MotionPolicy.Enabled || Math.Abs(@ring.AnimatedPercent - target) < 0.0005)
+        if (!ring.IsLoaded || !ring.IsVisible || !MotionPolicy.Enabled || Math.Abs(ring.AnimatedPercent - target) < 0.0005)
         {
             // An active animation overrides a local value, so it must be removed before the
             // assignment below can take effect.
-            @ring.BeginAnimation(AnimatedPercentProperty, null);
-            @ring.AnimatedPercent = target;
+            ring.BeginAnimation(AnimatedPercentProperty, null);
+            ring.AnimatedPercent = target;
             return;
         }
         // From is the current animated value, so retargeting mid-flight continues from where the
         // arc is drawn instead of jumping back.
-        var animation = new DoubleAnimation(@ring.AnimatedPercent, target, MotionPolicy.Duration(240))
+        var animation = new DoubleAnimation(ring.AnimatedPercent, target, MotionPolicy.Duration(240))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
             FillBehavior = FillBehavior.HoldEnd
         };
-        @ring.BeginAnimation(AnimatedPercentProperty, animation, HandoffBehavior.SnapshotAndReplace);
+        ring.BeginAnimation(AnimatedPercentProperty, animation, HandoffBehavior.SnapshotAndReplace);
     }
 
     protected override void OnRender(DrawingContext drawingContext)

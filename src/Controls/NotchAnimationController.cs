@@ -145,17 +145,17 @@ public sealed class NotchAnimationController : IDisposable
         _content.Content = view(); _owner.UpdateLayout();
         var sb = new Storyboard();
         _storyboard = sb;
-        var size = peerTransition ? 280.0 : 330.0;
+        var shapeDuration = peerTransition ? 280.0 : 330.0;
         // Sizes that already match within 0.1 are not animated. Collapsing to Idle delays the
         // width by 95 ms and the height by 65 ms, so the content fades out before the shape
         // shrinks.
-        if (Math.Abs(_host.Width - spec.Width) > 0.1) Add(sb, _host, FrameworkElement.WidthProperty, _host.Width, spec.Width, isIdle ? 235 : size, isIdle ? 95 : 0, true);
+        if (Math.Abs(_host.Width - spec.Width) > 0.1) Add(sb, _host, FrameworkElement.WidthProperty, _host.Width, spec.Width, isIdle ? 235 : shapeDuration, isIdle ? 95 : 0, true);
         if (Math.Abs(_host.Height - spec.Height) > 0.1) Add(sb, _host, FrameworkElement.HeightProperty, _host.Height, spec.Height, isIdle ? 245 : peerTransition ? 280 : 286, isIdle ? 65 : peerTransition ? 0 : 24, true);
         if (!peerTransition)
-            Add(sb, _shape, NotchShape.CornerRadiusProperty, _shape.CornerRadius, spec.Radius, isIdle ? 245 : size, isIdle ? 65 : 0, true);
+            Add(sb, _shape, NotchShape.CornerRadiusProperty, _shape.CornerRadius, spec.Radius, isIdle ? 245 : shapeDuration, isIdle ? 65 : 0, true);
         // A leftover top corner radius, such as the one the intro sets, is always brought back to
         // zero.
-        if (_shape.TopCornerRadius > 0) Add(sb, _shape, NotchShape.TopCornerRadiusProperty, _shape.TopCornerRadius, 0, size, 0, true);
+        if (_shape.TopCornerRadius > 0) Add(sb, _shape, NotchShape.TopCornerRadiusProperty, _shape.TopCornerRadius, 0, shapeDuration, 0, true);
         // Incoming content waits for the shape: idle fades in at 225 ms over 105 ms, peer views at
         // 15 ms over 180 ms, and the rest at 100 ms over 230 ms.
         var contentDelay = isIdle ? 225 : peerTransition ? 15 : 100;
@@ -202,9 +202,9 @@ public sealed class NotchAnimationController : IDisposable
             // When the view collapses, the bar fades out over 85 ms and is then collapsed, and the
             // hit region is recomputed. The generation check keeps a stale fade from collapsing a
             // bar that a newer transition needs.
-            var contract = Add(sb, _navigation, UIElement.OpacityProperty, _navigation.Opacity, 0, 85, 0, false);
+            var navigationFadeOut = Add(sb, _navigation, UIElement.OpacityProperty, _navigation.Opacity, 0, 85, 0, false);
             Add(sb, _navigationSlide, TranslateTransform.YProperty, _navigationSlide.Y, -3, 85, 0, false);
-            contract.Completed += (_, _) =>
+            navigationFadeOut.Completed += (_, _) =>
             {
                 if (generation != _generation) return;
                 _navigation.Visibility = Visibility.Collapsed;

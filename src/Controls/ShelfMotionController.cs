@@ -95,7 +95,7 @@ public sealed class ShelfMotionController : IShelfMotionPresenter, IDisposable
         card.RenderTransform = group;
 
         var sb = new Storyboard();
-        void A(DependencyObject target, DependencyProperty property,
+        void AddAnimation(DependencyObject target, DependencyProperty property,
             double from, double to)
         {
             var animation = new DoubleAnimation(from, to,
@@ -123,13 +123,13 @@ public sealed class ShelfMotionController : IShelfMotionPresenter, IDisposable
 
         // Entering fades from 0 to 1 and rises 4 pixels into place over 170 ms. Removing fades
         // from the current opacity, shrinks to 0.96 and lifts 3 pixels over 210 ms.
-        A(card, UIElement.OpacityProperty,
+        AddAnimation(card, UIElement.OpacityProperty,
             removing ? card.Opacity : 0, removing ? 0 : 1);
-        A(scale, ScaleTransform.ScaleXProperty,
+        AddAnimation(scale, ScaleTransform.ScaleXProperty,
             1, removing ? 0.96 : 1);
-        A(scale, ScaleTransform.ScaleYProperty,
+        AddAnimation(scale, ScaleTransform.ScaleYProperty,
             1, removing ? 0.96 : 1);
-        A(slide, TranslateTransform.YProperty,
+        AddAnimation(slide, TranslateTransform.YProperty,
             removing ? 0 : 4, removing ? -3 : 0);
 
         var completion = new TaskCompletionSource(

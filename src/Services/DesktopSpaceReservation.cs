@@ -2,8 +2,8 @@
  * Keeps a hidden, click-through native window registered as a top-edge appbar sized to a given
  * monitor rectangle and height. Update stores the target and calls Apply, which registers when
  * needed, negotiates a position with the shell and moves the window. The window passes its
- * messages to Message, which re-registers after the taskbar is recreated and re-applies after
- * shell position notices, raising PositionChanged when the top edge moved. State is not
+ * messages to HandleMessage, which re-registers after the taskbar is recreated and re-applies
+ * after shell position notices, raising PositionChanged when the top edge moved. State is not
  * synchronized and is used on the dispatcher thread that constructed the object.
  */
 using NativeWindow=System.Windows.Forms.NativeWindow;
@@ -23,16 +23,16 @@ public sealed class DesktopSpaceReservation : IDisposable
     private const uint SwpNoZOrder=0x0004;
     private readonly Dispatcher _dispatcher=Dispatcher.CurrentDispatcher;
     /// <summary>
-    /// The shell sends this appbar's notifications under this registered message id, which Message
-    /// checks.
+    /// The shell sends this appbar's notifications under this registered message id, which
+    /// HandleMessage checks.
     /// </summary>
-    private readonly uint _callback=NativeMethods.RegisterWindowMessage("NILO.DesktopSpace.Callback");
+    private readonly uint _callbackMessage=NativeMethods.RegisterWindowMessage("NILO.DesktopSpace.Callback");
     /// <summary>
     /// This message is broadcast when the taskbar is recreated, and that recreation drops existing
     /// appbar registrations.
     /// </summary>
     private readonly uint _taskbarCreated=NativeMethods.RegisterWindowMessage("TaskbarCreated");
-    private readonly ReservationWindow _source;
+    private readonly ReservationWindow _window;
     private NativeMethods.AppBarData _data;
     private bool _registered,_updating,_disposed,_pending;
     private bool _positioned,_reportedFailure;
@@ -51,15 +51,15 @@ public sealed class DesktopSpaceReservation : IDisposable
 
     public DesktopSpaceReservation()
     {
-        _source=new ReservationWindow(this);
+        _window=new ReservationWindow(this);
         // Alpha 0 makes the layered window invisible; when this call fails, Apply never adds the
         // show flag.
-        _transparent=NativeMethods.SetLayeredWindowAttributes(_source.Handle,0,0,
+        _transparent=NativeMethods.SetLayeredWindowAttributes(_window.Handle,0,0,
             NativeMethods.LWA_ALPHA);
         // The shell requires the size of the structure in this field.
         _data.Size=(uint)System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.AppBarData>();
-        _data.Hwnd=_source.Handle;
-        _data.CallbackMessage=_callback;
+        _data.Hwnd=_window.Handle;
+        _data.CallbackMessage=_callbackMessage;
         _data.Edge=NativeMethods.ABE_TOP;
     }
 
@@ -116,7 +116,7 @@ public sealed class DesktopSpaceReservation : IDisposable
             _lastPosition=_data.Bounds;_positioned=true;
             // Moves and resizes without activating the window or changing the z-order; the width
             // is kept at least 1.
-            NativeMethods.SetWindowPos(_source.Handle,IntPtr.Zero,_data.Bounds.Left,
+            NativeMethods.SetWindowPos(_window.Handle,IntPtr.Zero,_data.Bounds.Left,
                 _data.Bounds.Top,Math.Max(1,_data.Bounds.Right-_data.Bounds.Left),
                 _height,NativeMethods.SWP_NOACTIVATE|SwpNoZOrder|
                 (_transparent?NativeMethods.SWP_SHOWWINDOW:0));
@@ -126,7 +126,7 @@ public sealed class DesktopSpaceReservation : IDisposable
         finally{_updating=false;}
     }
 
-    private IntPtr Message(IntPtr hwnd,int message,IntPtr wParam,IntPtr lParam,
+    private IntPtr HandleMessage(IntPtr hwnd,int message,IntPtr wParam,IntPtr lParam,
         ref bool handled)
     {
         if(_disposed)return IntPtr.Zero;
@@ -136,7 +136,7 @@ public sealed class DesktopSpaceReservation : IDisposable
         {
             _registered=false;_positioned=false;_nextRegistrationAttempt=0;
         }
-        else if(message!=_callback||wParam.ToInt32()!=NativeMethods.ABN_POSCHANGED
+        else if(message!=_callbackMessage||wParam.ToInt32()!=NativeMethods.ABN_POSCHANGED
             ||_updating)return IntPtr.Zero;
         // _pending merges a burst of notifications into one Apply at Background priority.
         if(!_pending)
@@ -162,7 +162,7 @@ public sealed class DesktopSpaceReservation : IDisposable
         // Repeated calls do nothing, and ABM_REMOVE releases the reserved space.
         if(_disposed)return;_disposed=true;
         if(_registered)NativeMethods.SHAppBarMessage(NativeMethods.ABM_REMOVE,ref _data);
-        _registered=false;PositionChanged=null;_source.Dispose();
+        _registered=false;PositionChanged=null;_window.Dispose();
     }
 
     /// <summary>
@@ -185,12 +185,12 @@ public sealed class DesktopSpaceReservation : IDisposable
         }
 
         /// <summary>
-        /// Each message reaches Message first, then the default processing.
+        /// Each message reaches HandleMessage first, then the default processing.
         /// </summary>
         protected override void WndProc(ref Message message)
         {
             bool handled=false;
-            IntPtr result=_owner.Message(message.HWnd,message.Msg,message.WParam,
+            IntPtr result=_owner.HandleMessage(message.HWnd,message.Msg,message.WParam,
                 message.LParam,ref handled);
             if(handled){message.Result=result;return;}
             base.WndProc(ref message);

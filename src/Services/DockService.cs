@@ -139,11 +139,11 @@ public sealed class DockService : IDisposable
     private void Build()
     {
         var s = _settings.Current;
-        double item = s.DockSize - 10;
+        double itemSize = s.DockSize - 10;
         var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        row.Children.Add(ItemButton(FoxIcon(item * 0.6), "Cari dan sematkan aplikasi", item, OpenLauncher));
+        row.Children.Add(ItemButton(FoxIcon(itemSize * 0.6), "Cari dan sematkan aplikasi", itemSize, OpenLauncher));
         if (s.DockShowPinnedApps)
-            foreach (var entry in s.DockPinnedApps.Where(entry => entry.IsValid)) row.Children.Add(PinButton(entry, item));
+            foreach (var entry in s.DockPinnedApps.Where(entry => entry.IsValid)) row.Children.Add(PinButton(entry, itemSize));
         _running = [];
         _runningRow = s.DockShowRunningApps ? new StackPanel { Orientation = Orientation.Horizontal } : null;
         if (_runningRow is not null) row.Children.Add(_runningRow);
@@ -151,9 +151,9 @@ public sealed class DockService : IDisposable
         if (s.DockShowClock)
         {
             _clock = new TextBlock { FontSize = Math.Max(11, s.DockSize * 0.28), VerticalAlignment = VerticalAlignment.Center, Foreground = Resource<Brush>("InkBrush") };
-            var clock = ItemButton(_clock, "Kalender & pengaturan cepat", item, OpenUtilities);
-            clock.Width = double.NaN; clock.Padding = new Thickness(10, 0, 10, 0);
-            row.Children.Add(Separator(item)); row.Children.Add(clock); UpdateClock();
+            var clockButton = ItemButton(_clock, "Kalender & pengaturan cepat", itemSize, OpenUtilities);
+            clockButton.Width = double.NaN; clockButton.Padding = new Thickness(10, 0, 10, 0);
+            row.Children.Add(Separator(itemSize)); row.Children.Add(clockButton); UpdateClock();
         }
         _bar!.Content = new Border { Height = s.DockSize, Padding = new Thickness(5, 0, 5, 0), CornerRadius = new CornerRadius(s.DockSize * 0.3), Background = Resource<Brush>("SurfaceBrush"), BorderBrush = Resource<Brush>("LineBrush"), BorderThickness = new Thickness(1), Child = row, ContextMenu = Menu(("Pengaturan Dock…", true, _openDesktopSettings)) };
     }
@@ -334,15 +334,15 @@ public sealed class DockService : IDisposable
         if (_runningRow is null || windows.SequenceEqual(_running)) return;
         _running = windows;
         _runningRow.Children.Clear();
-        double item = _settings.Current.DockSize - 10;
-        if (windows.Count > 0) _runningRow.Children.Add(Separator(item));
+        double itemSize = _settings.Current.DockSize - 10;
+        if (windows.Count > 0) _runningRow.Children.Add(Separator(itemSize));
         foreach (var window in windows)
         {
-            var content = new Grid { Width = item - 4, Height = item - 4 };
-            content.Children.Add(new Image { Source = window.Icon, Width = item * 0.6, Height = item * 0.6 });
+            var content = new Grid { Width = itemSize - 4, Height = itemSize - 4 };
+            content.Children.Add(new Image { Source = window.Icon, Width = itemSize * 0.6, Height = itemSize * 0.6 });
             if (window.IsActive)
-                content.Children.Add(new Border { Width = item * 0.35, Height = 3, CornerRadius = new CornerRadius(1.5), Background = Resource<Brush>("AccentBrush"), VerticalAlignment = VerticalAlignment.Bottom });
-            _runningRow.Children.Add(ItemButton(content, window.Title, item, () => Activate(window.Handle)));
+                content.Children.Add(new Border { Width = itemSize * 0.35, Height = 3, CornerRadius = new CornerRadius(1.5), Background = Resource<Brush>("AccentBrush"), VerticalAlignment = VerticalAlignment.Bottom });
+            _runningRow.Children.Add(ItemButton(content, window.Title, itemSize, () => Activate(window.Handle)));
         }
     }
 
