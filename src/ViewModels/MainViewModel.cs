@@ -720,14 +720,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public string WaterRemaining => _water.RemainingText;
     public bool WaterGoalReached => _water.GoalReached;
     public IReadOnlyList<WaterDay> WaterDays => _water.LastWeek;
-    public string WaterReminderText
-    {
-        get
-        {
-            var minutes = _settings.Current.WaterReminderMinutes;
-            return $"Pengingat tiap {minutes} menit";
-        }
-    }
+    public string WaterReminderText => $"Pengingat tiap {_settings.Current.WaterReminderMinutes} menit";
 
     /// <summary>
     /// With no argument, adds 250 ml.

@@ -100,7 +100,7 @@ public sealed class DockLauncherWindow : Window
         // The Math.Max keeps the upper bound at least the lower one, so Clamp cannot throw when
         // the window is taller than the area; the window then sticks to the top margin.
         top = Math.Clamp(top, bounds.Top + 12 * scale, Math.Max(bounds.Top + 12 * scale, bounds.Bottom - ActualHeight * scale - 12 * scale));
-        Meldevio.Interop.NativeMethods.SetWindowPos(hwnd, IntPtr.Zero, (int)left, (int)top, 0, 0, 0x0001 | 0x0004 | 0x0010);
+        Meldevio.Interop.NativeMethods.SetWindowPos(hwnd, IntPtr.Zero, (int)left, (int)top, 0, 0, Meldevio.Interop.NativeMethods.SwpNoSize | Meldevio.Interop.NativeMethods.SwpNoZOrder | Meldevio.Interop.NativeMethods.SwpNoActivate);
     }
 
     private async Task LoadAsync(bool refresh)
